@@ -1,0 +1,11 @@
+namespace AvSrvEngine
+{
+    public enum UpdateResult
+    {
+        Error = -1,
+        Success = 0,
+        NothingToUpdate = 1,
+        UpdateAvailable = 2,
+        Canceled = 4
+    }
+}
