@@ -62,11 +62,10 @@ namespace Tests
         [Fact]
         public void ForceDownloadsAgain()
         {
-            Updater updater = NewUpdater();
-            updater.UpdateDatabase(false);
+            NewUpdater().UpdateDatabase(false);
             _progress.Clear();
 
-            Assert.Equal(UpdateResult.Success, updater.UpdateDatabase(true));
+            Assert.Equal(UpdateResult.Success, NewUpdater().UpdateDatabase(true));
             Assert.Equal(StandIn.Files, _progress.Distinct());
         }
 

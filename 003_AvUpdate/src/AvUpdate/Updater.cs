@@ -67,7 +67,7 @@ namespace AvUpdate
             {
                 if (!file.CheckedOnline || force)
                 {
-                    CheckForUpdateOnline(file, !File.Exists(Path.Combine(_dbFolder, file.FileName)));  
+                    CheckForUpdateOnline(file, force || !File.Exists(Path.Combine(_dbFolder, file.FileName)));
                 }
 
                 if (file.ShouldUpdate || force)

@@ -1,0 +1,88 @@
+using System;
+using System.Globalization;
+using System.IO;
+using Setup;
+
+namespace AvSrvEngine
+{
+    /// <summary>
+    /// The options in AvSvc.settings, one "Name=value" a line; a value that is set is written back.
+    /// A missing file gives the defaults; a value that can't be read throws.
+    /// </summary>
+    public class AvOptions : IAvOptions
+    {
+        public static readonly string FilePath = Path.Combine(Installation.AppData, "AvSvc.settings");
+
+        private DateTime _updateDate = DateTime.MinValue;
+        private UpdateResult _lastUpdateResult = UpdateResult.NothingToUpdate;
+
+        public AvOptions()
+        {
+            DefinitionsUpdateInterval = 360;
+            Load();
+        }
+
+        public int DefinitionsUpdateInterval { get; private set; }
+
+        public DateTime UpdateDate
+        {
+            get { return _updateDate; }
+            set
+            {
+                _updateDate = value;
+                Save();
+            }
+        }
+
+        public UpdateResult LastUpdateResult
+        {
+            get { return _lastUpdateResult; }
+            set
+            {
+                _lastUpdateResult = value;
+                Save();
+            }
+        }
+
+        public void Load()
+        {
+            if (!File.Exists(FilePath))
+            {
+                return;
+            }
+
+            foreach (string line in File.ReadAllLines(FilePath))
+            {
+                int separator = line.IndexOf('=');
+                if (separator < 0)
+                {
+                    continue;
+                }
+
+                string value = line.Substring(separator + 1).Trim();
+                switch (line.Substring(0, separator).Trim())
+                {
+                    case "DefinitionsUpdateInterval":
+                        DefinitionsUpdateInterval = int.Parse(value, CultureInfo.InvariantCulture);
+                        break;
+                    case "UpdateDate":
+                        _updateDate = DateTime.Parse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+                        break;
+                    case "LastUpdateResult":
+                        _lastUpdateResult = (UpdateResult)Enum.Parse(typeof(UpdateResult), value);
+                        break;
+                }
+            }
+        }
+
+        private void Save()
+        {
+            File.WriteAllLines(FilePath, new[]
+            {
+                "DefinitionsUpdateInterval=" + DefinitionsUpdateInterval.ToString(CultureInfo.InvariantCulture),
+                "UpdateDate=" + _updateDate.ToString("o", CultureInfo.InvariantCulture),
+                "LastUpdateResult=" + _lastUpdateResult
+            });
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using Setup;
+
+namespace AvSrvEngine
+{
+    public static class Engine
+    {
+        public static string DisplayName
+        {
+            get { return LabelSetup.LabelName; }
+        }
+    }
+}
