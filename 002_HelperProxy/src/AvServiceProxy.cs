@@ -8,6 +8,7 @@ namespace Helper.Proxy
     using System.Timers;
     using AvSrvEngine;
     using Core;
+    using Setup;
     using Tools;
 
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Single)]

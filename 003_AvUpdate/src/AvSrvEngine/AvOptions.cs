@@ -15,6 +15,7 @@ namespace AvSrvEngine
 
         private DateTime _updateDate = DateTime.MinValue;
         private UpdateResult _lastUpdateResult = UpdateResult.NothingToUpdate;
+        private bool _apEnabled = true;
 
         public AvOptions()
         {
@@ -40,6 +41,24 @@ namespace AvSrvEngine
             set
             {
                 _lastUpdateResult = value;
+                Save();
+            }
+        }
+
+        /// <summary>
+        /// The version of the definitions the engine has loaded; 0 when it isn't known.
+        /// </summary>
+        public int DatabaseVersion { get; private set; }
+
+        /// <summary>
+        /// Whether anti-phishing is on.
+        /// </summary>
+        public bool ApEnabled
+        {
+            get { return _apEnabled; }
+            set
+            {
+                _apEnabled = value;
                 Save();
             }
         }
@@ -71,6 +90,12 @@ namespace AvSrvEngine
                     case "LastUpdateResult":
                         _lastUpdateResult = (UpdateResult)Enum.Parse(typeof(UpdateResult), value);
                         break;
+                    case "DatabaseVersion":
+                        DatabaseVersion = int.Parse(value, CultureInfo.InvariantCulture);
+                        break;
+                    case "ApEnabled":
+                        _apEnabled = bool.Parse(value);
+                        break;
                 }
             }
         }
@@ -81,7 +106,9 @@ namespace AvSrvEngine
             {
                 "DefinitionsUpdateInterval=" + DefinitionsUpdateInterval.ToString(CultureInfo.InvariantCulture),
                 "UpdateDate=" + _updateDate.ToString("o", CultureInfo.InvariantCulture),
-                "LastUpdateResult=" + _lastUpdateResult
+                "LastUpdateResult=" + _lastUpdateResult,
+                "DatabaseVersion=" + DatabaseVersion.ToString(CultureInfo.InvariantCulture),
+                "ApEnabled=" + _apEnabled
             });
         }
     }
