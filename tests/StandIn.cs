@@ -12,11 +12,13 @@ namespace Tests
         public static readonly string[] Files = { "1.adb", "2.adb", "3.adb", "4.adb", "5.adb", "6.adb", "8.adb" };
 
         public readonly string Definitions = NewFolder();
+        public readonly string Settings = Path.Combine(NewFolder(), "backoffice.json");
+        public readonly string Record = Path.Combine(NewFolder(), "stats.txt");
         private readonly StandInServer.Server _server;
 
         public StandIn()
         {
-            _server = new StandInServer.Server(Definitions);
+            _server = new StandInServer.Server(Definitions, Settings, Record);
             _server.Start();
         }
 

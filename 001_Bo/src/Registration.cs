@@ -185,6 +185,9 @@ namespace Bo
 
         public static string ByteArrToString(byte[] hash)
         {
+            if (hash == null)
+                return null;
+
             StringBuilder sb = new StringBuilder();
             foreach (byte b in hash)
             {

@@ -1,3 +1,4 @@
+using System;
 using AvSrvEngine;
 using Helper.Proxy;
 
@@ -24,5 +25,24 @@ namespace Helper
         /// Set by the app from its licence check; until then the trial counts as expired.
         /// </summary>
         public static bool TrialExpired = true;
+
+        // The label's online settings, assigned by the back office (Bo.Backoffice).
+        public static string AboutUs;
+        public static bool DelayTrialPopup;
+        public static int DelayTrialPopupByDays;
+        public static int TrialWillLastDays;
+        public static bool Trialenabled;
+        public static string BuyLink;
+        public static string Support;
+        public static string MainProductPage;
+        public static string MainProductPageText;
+        public static string Linkafterinstall;
+        public static string Linkafteruninstall;
+        public static string RenewLink;
+        public static DateTime SplashPopupTime;
+        public static bool ForceUpdate;
+        public static bool PushUpdate;
+        public static string PhoneNum;
+        public static string WillExpireDays;
     }
 }

@@ -1,5 +1,6 @@
-// STAND-IN: the label's definitions server, which can't be had here. A small HttpListener
-// program on this machine, written from its callers (003_AvUpdate's Updater); not the real server.
+// STAND-IN: the label's definitions server and back office, which can't be had here. A small
+// HttpListener program on this machine, written from its callers (003_AvUpdate's Updater and
+// 001_Bo); not the real servers. As a licence server it refuses every key.
 using System;
 using System.Collections.Specialized;
 using System.IO;
@@ -17,24 +18,33 @@ namespace StandInServer
 
         private readonly HttpListener _listener = new HttpListener();
         private readonly string _definitions;
+        private readonly object _recordSync = new object();
 
         /// <param name="definitions">The folder of the definition files: each file's version is in FileName.ver
         /// (1 when there is none), and its patches are the files FileName.*.patch.</param>
-        public Server(string definitions)
+        /// <param name="settings">The file of the label's online settings (JSON) that the back office answers.</param>
+        /// <param name="record">The file that each stats post is appended to, a line each.</param>
+        public Server(string definitions, string settings = null, string record = null)
         {
             _definitions = Path.GetFullPath(definitions);
+            Settings = settings;
+            Record = record;
             _listener.Prefixes.Add(Prefix);
         }
+
+        public string Settings { get; set; }
+
+        public string Record { get; set; }
 
         public static void Main(string[] args)
         {
             if (args.Length < 1)
             {
-                Console.WriteLine("usage: StandInServer.exe <definitions folder>");
+                Console.WriteLine("usage: StandInServer.exe <definitions folder> [<settings json> [<stats record>]]");
                 return;
             }
 
-            var server = new Server(args[0]);
+            var server = new Server(args[0], args.Length > 1 ? args[1] : null, args.Length > 2 ? args[2] : null);
             server.Start();
             Console.WriteLine("Stand-in server listening at " + Prefix);
             Thread.Sleep(Timeout.Infinite);
@@ -73,15 +83,28 @@ namespace StandInServer
             try
             {
                 string path = context.Request.Url.AbsolutePath;
-                NameValueCollection form;
+                string body;
                 using (var reader = new StreamReader(context.Request.InputStream))
                 {
-                    form = HttpUtility.ParseQueryString(reader.ReadToEnd());
+                    body = reader.ReadToEnd();
                 }
+                NameValueCollection form = HttpUtility.ParseQueryString(body);
 
                 if (path == "/dbvercheck/check_f1.php")
                 {
                     Reply(context, Encoding.UTF8.GetBytes(CheckDefinition(form)));
+                }
+                else if (path == "/backoffice/api.php")
+                {
+                    Backoffice(context, form["cmd"]);
+                }
+                else if (path == "/stats/report.php" && Record != null)
+                {
+                    lock (_recordSync)
+                    {
+                        File.AppendAllText(Record, body + Environment.NewLine);
+                    }
+                    Reply(context, Encoding.UTF8.GetBytes("1"));
                 }
                 else if (path.StartsWith("/db/") && File.Exists(Path.Combine(_definitions, Path.GetFileName(path))))
                 {
@@ -97,6 +120,34 @@ namespace StandInServer
             {
                 Console.WriteLine(ex);
             }
+        }
+
+        /// <summary>
+        /// The licence commands are refused ("0", and no date); the settings commands answer the
+        /// settings file as it is.
+        /// </summary>
+        private void Backoffice(HttpListenerContext context, string command)
+        {
+            Console.WriteLine("Back office: " + command);
+            switch (command)
+            {
+                case "checkKey":
+                case "checkPreRegisteredComputer":
+                case "enableKey":
+                case "checkTrialPeriod":
+                    Reply(context, Encoding.UTF8.GetBytes("0"));
+                    return;
+                case "getConfiguration":
+                case "getLabelConfiguration":
+                    if (Settings != null && File.Exists(Settings))
+                    {
+                        Reply(context, File.ReadAllBytes(Settings));
+                        return;
+                    }
+                    break;
+            }
+            context.Response.StatusCode = 404;
+            context.Response.Close();
         }
 
         private static void Reply(HttpListenerContext context, byte[] body)
