@@ -9,7 +9,7 @@ namespace Core
     /// </summary>
     public static class CommunicationManager
     {
-        public static readonly string CommandPath = Path.Combine(Installation.AppData, "command");
+        private static readonly string CommandPath = Path.Combine(Installation.AppData, "command");
 
         public static void Clear()
         {
