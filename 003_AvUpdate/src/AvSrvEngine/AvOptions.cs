@@ -6,7 +6,8 @@ using Setup;
 namespace AvSrvEngine
 {
     /// <summary>
-    /// The options in AvSvc.settings, one "Name=value" a line; a value that is set is written back.
+    /// The options in AvSvc.settings, one "Name=value" a line; a value that is set is written into
+    /// the file as it is then, so what another writer put there since stays.
     /// A missing file gives the defaults; a value that can't be read throws.
     /// </summary>
     public class AvOptions : IAvOptions
@@ -30,6 +31,7 @@ namespace AvSrvEngine
             get { return _updateDate; }
             set
             {
+                Load();
                 _updateDate = value;
                 Save();
             }
@@ -40,6 +42,7 @@ namespace AvSrvEngine
             get { return _lastUpdateResult; }
             set
             {
+                Load();
                 _lastUpdateResult = value;
                 Save();
             }
@@ -58,6 +61,7 @@ namespace AvSrvEngine
             get { return _apEnabled; }
             set
             {
+                Load();
                 _apEnabled = value;
                 Save();
             }
