@@ -116,18 +116,6 @@ namespace Tests
         }
 
         [Fact]
-        public void AnOlderCopyOfTheOptionsKeepsWhatAnotherWroteSince()
-        {
-            var older = new AvOptions();
-            new AvOptions().UpdateDate = new DateTime(2026, 12, 2);
-            older.ApEnabled = false;
-
-            var options = new AvOptions();
-            Assert.Equal(new DateTime(2026, 12, 2), options.UpdateDate);
-            Assert.False(options.ApEnabled);
-        }
-
-        [Fact]
         public void TheInstallerNamesTheServiceAfterTheEngine()
         {
             var installer = new WinServiceInstaller();

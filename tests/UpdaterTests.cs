@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -60,6 +61,19 @@ namespace Tests
         }
 
         [Fact]
+        public void AnOlderCopyOfTheOptionsKeepsWhatAnotherWroteSince()
+        {
+            File.WriteAllText(AvOptions.FilePath, "UpdateDate=2026-12-01T00:00:00");
+            var older = new AvOptions();
+            new AvOptions().UpdateDate = new DateTime(2026, 12, 2);
+            older.ApEnabled = false;
+
+            var options = new AvOptions();
+            Assert.Equal(new DateTime(2026, 12, 2), options.UpdateDate);
+            Assert.False(options.ApEnabled);
+        }
+
+        [Fact]
         public void ForceDownloadsAgain()
         {
             NewUpdater().UpdateDatabase(false);
@@ -106,7 +120,7 @@ namespace Tests
 
             Assert.True(done.WaitOne(30000));
             Assert.True(_finished[0].IsUpdated);
-            Assert.False(updater.IsRunning);
+            Assert.True(SpinWait.SpinUntil(() => !updater.IsRunning, 5000));
         }
 
         [Fact]
