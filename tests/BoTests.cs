@@ -121,6 +121,9 @@ namespace Tests
             Assert.StartsWith("label=Startupstats&", posted);
             Assert.Contains("&srvVer=" + LabelSetup.LabelId + "&", posted);
             Assert.Contains("&hwid=" + FingerPrint.MachineId + "&", posted);
+            Assert.Contains("&code=startup&", posted);
+            Assert.Contains("&mac=" + Helper.Helper.GetMacAddress() + "&", posted);
+            Assert.Contains("&logId=t1&", posted);
         }
     }
 }

@@ -55,8 +55,10 @@ namespace Bo
             req.ContentLength = byteArray.Length;
             try
             {
-                Stream dataStream = req.GetRequestStream();
-                dataStream.Write(byteArray, 0, byteArray.Length);
+                using (Stream dataStream = req.GetRequestStream())
+                {
+                    dataStream.Write(byteArray, 0, byteArray.Length);
+                }
                 using (WebResponse response = req.GetResponse())
                 using (Stream returnStream = response.GetResponseStream())
                 using (StreamReader reader = new StreamReader(returnStream))
@@ -80,7 +82,7 @@ namespace Bo
             string newHashStr = Registration.ByteArrToString(newHash);
 
 
-            return String.Format("label={0}&buildVersion={10}{13}&v={1}&code={2}&mac={3}&compInfo={4}&culture={5}&encoding={6}&srvVer={7}&os={8}&os64={9}&hwid={12}&timestamp=", _from, registeredKey, Helper.Helper.MySqlEscape((string)registeredHash), (String.IsNullOrEmpty(newHashStr) ? String.Empty : newHashStr), macAddress, Helper.Helper.MyCultureInfo(), Helper.Helper.MySqlEscape(Encoding.Default.EncodingName), LabelSetup.LabelId, Environment.OSVersion.Version, Get_Is64OS(Helper.Helper.Is64BitOS), Helper.Helper.ApplicationVersionStr, Helper.Helper.MySqlEscape(_code), Helper.Helper.MySqlEscape(FingerPrint.MachineId), Get_Is64OS(_registered), _logIdentifier);
+            return String.Format("label={0}&buildVersion={10}{13}&v={1}&code={11}&mac={4}&compInfo={3}&culture={5}&encoding={6}&srvVer={7}&os={8}&os64={9}&hwid={12}&hash={2}&logId={14}&timestamp=", _from, registeredKey, Helper.Helper.MySqlEscape((string)registeredHash), (String.IsNullOrEmpty(newHashStr) ? String.Empty : newHashStr), macAddress, Helper.Helper.MyCultureInfo(), Helper.Helper.MySqlEscape(Encoding.Default.EncodingName), LabelSetup.LabelId, Environment.OSVersion.Version, Get_Is64OS(Helper.Helper.Is64BitOS), Helper.Helper.ApplicationVersionStr, Helper.Helper.MySqlEscape(_code), Helper.Helper.MySqlEscape(FingerPrint.MachineId), Get_Is64OS(_registered), _logIdentifier);
         }
 
         private static string Get_Is64OS(bool is64BitOS)

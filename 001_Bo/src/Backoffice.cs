@@ -200,8 +200,10 @@ namespace Bo
             req.ContentLength = byteArray.Length;
             try
             {
-                Stream dataStream = req.GetRequestStream();
-                dataStream.Write(byteArray, 0, byteArray.Length);
+                using (Stream dataStream = req.GetRequestStream())
+                {
+                    dataStream.Write(byteArray, 0, byteArray.Length);
+                }
                 using (WebResponse response = req.GetResponse())
                 using (Stream returnStream = response.GetResponseStream())
                 using (StreamReader reader = new StreamReader(returnStream))
