@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.ServiceModel;
 using AvSrvEngine;
 using Helper;
 using Helper.Proxy;
@@ -92,6 +93,43 @@ namespace Tests
             Assert.Equal(new[] { Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"), "/data/chrome downloads", @"C:\Users\me\Saved" },
                 File.ReadAllLines(AvServiceEng.DownloadFolderListPath));
             Assert.Contains("Could not connect to the Engine", File.ReadAllText(AvServiceProxy.LogPath));
+        }
+
+        [Fact]
+        public void AWatchdogTickKeepsWatchingAndEachReconnectClosesTheLastFactory()
+        {
+            AvServiceProxy proxy = NewProxy();
+            var watchdog = (System.Timers.Timer)typeof(AvServiceProxy).GetField("_serviceWatchdog", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(proxy);
+            FieldInfo factory = typeof(AvServiceProxy).GetField("_pipeFactory", BindingFlags.NonPublic | BindingFlags.Instance);
+            File.WriteAllText(AvServiceEng.StatusFilePath, "");
+            try
+            {
+                typeof(AvServiceProxy).GetMethod("CheckStatusFile", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(proxy, new object[] { null, null });
+            }
+            finally
+            {
+                File.Delete(AvServiceEng.StatusFilePath);
+            }
+            Assert.True(watchdog.Enabled);
+
+            var first = (ICommunicationObject)factory.GetValue(proxy);
+            proxy.Connect();
+            Assert.Equal(CommunicationState.Closed, first.State);
+        }
+
+        [Fact]
+        public void AQuarantineListThatCannotBeWrittenIsNotHandedOn()
+        {
+            AvServiceProxy proxy = NewProxy();
+            FieldInfo factory = typeof(AvServiceProxy).GetField("_pipeFactory", BindingFlags.NonPublic | BindingFlags.Instance);
+            File.Delete(AvServiceProxy.QuarantineList);
+            Directory.CreateDirectory(AvServiceProxy.QuarantineList);
+            _cleanUp.Add(AvServiceProxy.QuarantineList);
+
+            proxy.RestoreFromQuarantine(new[] { "/tmp/eicar.com" });
+            Assert.Null(factory.GetValue(proxy));
+            proxy.DeleteFromQuarantine(new[] { "/tmp/eicar.com" });
+            Assert.Null(factory.GetValue(proxy));
         }
 
         [Fact]

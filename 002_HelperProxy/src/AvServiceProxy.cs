@@ -217,21 +217,24 @@ namespace Helper.Proxy
             {
                 if (PipeState == CommunicationState.Opened)
                 {
+                    _serviceWatchdog.Start();
                     return;
                 }
 
                 if (PipeState == CommunicationState.Opening)
                 {
-                    while (PipeState != CommunicationState.Opened)
+                    while (PipeState == CommunicationState.Opening)
                     {
                         System.Threading.Thread.Sleep(1000);
                     }
+                    _serviceWatchdog.Start();
                     return;
                 }
 
                 if (PipeState == CommunicationState.Closed)
                 {
                     Connect();
+                    _serviceWatchdog.Start();
                     return;
                 }
 
@@ -282,6 +285,7 @@ namespace Helper.Proxy
             }
 
             Trace("Connecting to the remoting object for the first time");
+            CloseFactory();
             _pipeFactory = new DuplexChannelFactory<IAvServiceEng>(this, new NetNamedPipeBinding(NetNamedPipeSecurityMode.None), new EndpointAddress("net.pipe://localhost/" + LabelSetup.LabelNameNoSpace));
             _pipeFactory.Faulted += PipeFactoryFaulted;
 
@@ -345,6 +349,15 @@ namespace Helper.Proxy
             {
                 Trace("Could not connect to the Engine. Exception throwed. " + ex.Message);
                 return false;
+            }
+        }
+
+        private void CloseFactory()
+        {
+            if (_pipeFactory != null)
+            {
+                _pipeFactory.Faulted -= PipeFactoryFaulted;
+                _pipeFactory.Abort();
             }
         }
 
@@ -509,7 +522,9 @@ namespace Helper.Proxy
 
         public void Dispose()
         {
+            _serviceWatchdog.Dispose();
             Unsubscribe();
+            CloseFactory();
         }
 
         public void SetOptions(string path)
@@ -572,10 +587,12 @@ namespace Helper.Proxy
             catch (IOException ex)
             {
                 Trace("IO exeption when serializing: " + ex.Message);
+                return;
             }
             catch (Exception ex)
             {
                 Trace(ex.ToString());
+                return;
             }
             try
             {
@@ -605,6 +622,7 @@ namespace Helper.Proxy
             catch (Exception ex)
             {
                 Trace("Failed at restoring from quarantine! " + ex.Message);
+                return;
             }
 
             try
@@ -635,6 +653,7 @@ namespace Helper.Proxy
             catch (Exception ex)
             {
                 Trace("Failed at deleting from quarantine! " + ex.Message);
+                return;
             }
 
             try
