@@ -127,13 +127,37 @@ namespace Tests
         public void CancelUpdateStopsTheRun()
         {
             Updater updater = NewUpdater();
-            updater.UpdateProgress += (sender, e) => updater.CancelUpdate();
+            bool cancel = true;
+            updater.UpdateProgress += (sender, e) => { if (cancel) updater.CancelUpdate(); };
 
             updater.UpdateDatabase(false);
 
             Assert.Equal(new[] { "1.adb" }, _progress.Distinct());
             Assert.False(File.Exists(Path.Combine(_folder, "2.adb")));
             Assert.Single(_finished);
+
+            // The cancelled download ends by itself; the next run on the same updater fetches all.
+            Thread.Sleep(500);
+            cancel = false;
+            Assert.Equal(UpdateResult.Success, updater.UpdateDatabase(false));
+            Assert.Equal(20003, new FileInfo(Path.Combine(_folder, "8.adb")).Length);
+        }
+
+        [Fact]
+        public void CancelWhilePatchesDownloadFetchesNoFurtherPatch()
+        {
+            NewUpdater().UpdateDatabase(false);
+            _standIn.Publish("2.adb", 4);
+            File.WriteAllBytes(Path.Combine(_standIn.Definitions, "2.adb.4a.patch"), new byte[4 << 20]);
+            File.WriteAllText(Path.Combine(_standIn.Definitions, "2.adb.4b.patch"), "second");
+            Updater updater = NewUpdater();
+            updater.UpdateProgress += (sender, e) => updater.CancelUpdate();
+
+            updater.UpdateDatabase(false);
+
+            Assert.Contains("2.adb.4a.patch", _progress);
+            Assert.False(File.Exists(Path.Combine(_folder, "2.adb.4b.patch")));
+            Assert.Equal(2, _finished.Count);
         }
     }
 }

@@ -56,6 +56,7 @@ namespace AvUpdate
         EventWaitHandle _updateDoneEvent = new ManualResetEvent(false);
         public UpdateResult UpdateDatabase(bool force = false)
         {
+            _isCancelled = false;
             return UpdateFromOurServer(force);
         }
 
@@ -108,8 +109,15 @@ namespace AvUpdate
                 }
             }
 
+            _webClient = new WebClient();
+            _webClient.DownloadProgressChanged += webClient_DownloadProgressChanged;
+            _webClient.DownloadFileCompleted += webClient_DownloadFileCompleted;
             foreach(string patch in patchesToDownload)
             {
+                if (_isCancelled)
+                {
+                    break;
+                }
                 _updateDoneEvent.Reset();
                 lastDownloadPercentage = 0;
                 string filename = Path.GetFileName(patch);
@@ -118,6 +126,7 @@ namespace AvUpdate
                 _webClient.DownloadFileAsync(new Uri(patch), Path.Combine(_dbFolder, filename));
                 _updateDoneEvent.WaitOne();
             }
+            _webClient.Dispose();
             OnUpdateFinished();
 
             if (!_updateFiles.All(file => file.DownloadSuccess))
@@ -132,6 +141,7 @@ namespace AvUpdate
         {
             Logger.Write("Updating database async: running task...", false);
             _isRunning = true;
+            _isCancelled = false;
             Task.Factory.StartNew(() => UpdateFromOurServer(force));
             Logger.Write("Task started", false);
         }
