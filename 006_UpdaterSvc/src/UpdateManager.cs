@@ -99,6 +99,7 @@ namespace UpdaterSvc
 
         private void OnTimeElapsed(object sender, ElapsedEventArgs e)
         {
+            bool locked = false;
             try
             {
                 _log.Write("Starting update of definitions...", false);
@@ -125,6 +126,7 @@ namespace UpdaterSvc
                 }
 
                 while (!AvServiceEng.Lock()) System.Threading.Thread.Sleep(1000);
+                locked = true;
 
                 if (!File.Exists(StatusFilePath))
                 {
@@ -142,6 +144,11 @@ namespace UpdaterSvc
             catch (Exception ex)
             {
                 _log.Write("Error during update", ex.ToString());
+                if (!_timer.Enabled)
+                {
+                    if (locked) AvServiceEng.Unlock();
+                    _timer.Start();
+                }
             }
         }
 
@@ -295,6 +302,8 @@ namespace UpdaterSvc
         {
             if (disposing)
             {
+                _timer.Dispose();
+                _alertTimer.Dispose();
                 _fileWatcher.Dispose();
                 _log.Close();
             }
