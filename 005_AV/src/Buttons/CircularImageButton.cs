@@ -12,7 +12,10 @@ namespace AV.Buttons
             // corners are clipped.
             var gp = new GraphicsPath();
             gp.AddEllipse(new Rectangle(-10, -5, ClientSize.Width+15, ClientSize.Height+5));
+            Region oldRegion = this.Region;
             this.Region = new Region(gp);
+            gp.Dispose();
+            if (oldRegion != null) oldRegion.Dispose();
             base.OnResize(e);
         }
     }

@@ -265,7 +265,7 @@ namespace AV.Buttons
             // pressed colour.
             if (_hover && HeaderButton) pressedTextColor = _hoverColor;
             // A disabled button always uses the disabled colour, whatever its state.
-            var textBrush = new SolidBrush(Enabled ? pressedTextColor : _disabledColor);
+            using (var textBrush = new SolidBrush(Enabled ? pressedTextColor : _disabledColor))
             using (var sf = new StringFormat())
             {
                 sf.Alignment = Skin.ConvertContentAlignmentToHorizontalStringAlignment(_textAlignment);

@@ -48,6 +48,7 @@ namespace AV.History {
                                 string fullPath = string.Format(@"{0}\{1}\{2}", rootKey.Name, subKeyName, valueName);
                                 Items.Add(fullPath);
                             }
+                            subKey.Close();
                         }
                     }
 
