@@ -28,7 +28,7 @@ namespace Tests
         public void Dispose()
         {
             // The watchdog would go on reconnecting for the rest of the run.
-            ((System.Timers.Timer)typeof(AvServiceProxy).GetField("_serviceWatchdog", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_proxy)).Dispose();
+            ((System.Timers.Timer)Field(_proxy, "_serviceWatchdog")).Dispose();
             foreach (string folder in _cleanUp)
             {
                 Directory.Delete(folder, true);
@@ -36,6 +36,11 @@ namespace Tests
             File.Delete(AvServiceEng.CurrentStateFilePath);
             Global.IsRegistered = false;
             Global.TrialExpired = true;
+        }
+
+        private static object Field(AvServiceProxy proxy, string name)
+        {
+            return typeof(AvServiceProxy).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(proxy);
         }
 
         private static object Deserialize(string path)
@@ -99,8 +104,6 @@ namespace Tests
         public void AWatchdogTickKeepsWatchingAndEachReconnectClosesTheLastFactory()
         {
             AvServiceProxy proxy = NewProxy();
-            var watchdog = (System.Timers.Timer)typeof(AvServiceProxy).GetField("_serviceWatchdog", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(proxy);
-            FieldInfo factory = typeof(AvServiceProxy).GetField("_pipeFactory", BindingFlags.NonPublic | BindingFlags.Instance);
             File.WriteAllText(AvServiceEng.StatusFilePath, "");
             try
             {
@@ -110,9 +113,9 @@ namespace Tests
             {
                 File.Delete(AvServiceEng.StatusFilePath);
             }
-            Assert.True(watchdog.Enabled);
+            Assert.True(((System.Timers.Timer)Field(proxy, "_serviceWatchdog")).Enabled);
 
-            var first = (ICommunicationObject)factory.GetValue(proxy);
+            var first = (ICommunicationObject)Field(proxy, "_pipeFactory");
             proxy.Connect();
             Assert.Equal(CommunicationState.Closed, first.State);
         }
@@ -121,15 +124,14 @@ namespace Tests
         public void AQuarantineListThatCannotBeWrittenIsNotHandedOn()
         {
             AvServiceProxy proxy = NewProxy();
-            FieldInfo factory = typeof(AvServiceProxy).GetField("_pipeFactory", BindingFlags.NonPublic | BindingFlags.Instance);
             File.Delete(AvServiceProxy.QuarantineList);
             Directory.CreateDirectory(AvServiceProxy.QuarantineList);
             _cleanUp.Add(AvServiceProxy.QuarantineList);
 
             proxy.RestoreFromQuarantine(new[] { "/tmp/eicar.com" });
-            Assert.Null(factory.GetValue(proxy));
+            Assert.Null(Field(proxy, "_pipeFactory"));
             proxy.DeleteFromQuarantine(new[] { "/tmp/eicar.com" });
-            Assert.Null(factory.GetValue(proxy));
+            Assert.Null(Field(proxy, "_pipeFactory"));
         }
 
         [Fact]
