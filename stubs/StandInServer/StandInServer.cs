@@ -1,6 +1,6 @@
 // STAND-IN: the label's definitions server and back office, which can't be had here. A small
-// HttpListener program on this machine, written from its callers (003_AvUpdate's Updater and
-// 001_Bo); not the real servers. As a licence server it refuses every key.
+// HttpListener program on this machine, written from its callers (AvUpdate's Updater and Bo);
+// not the real servers. As a licence server it refuses every key.
 using System;
 using System.Collections.Specialized;
 using System.IO;
