@@ -82,12 +82,12 @@ namespace Bo
             string newHashStr = Registration.ByteArrToString(newHash);
 
 
-            return String.Format("label={0}&buildVersion={10}{13}&v={1}&code={11}&mac={4}&compInfo={3}&culture={5}&encoding={6}&srvVer={7}&os={8}&os64={9}&hwid={12}&hash={2}&logId={14}&timestamp=", _from, registeredKey, Helper.Helper.MySqlEscape((string)registeredHash), (String.IsNullOrEmpty(newHashStr) ? String.Empty : newHashStr), macAddress, Helper.Helper.MyCultureInfo(), Helper.Helper.MySqlEscape(Encoding.Default.EncodingName), LabelSetup.LabelId, Environment.OSVersion.Version, Get_Is64OS(Helper.Helper.Is64BitOS), Helper.Helper.ApplicationVersionStr, Helper.Helper.MySqlEscape(_code), Helper.Helper.MySqlEscape(FingerPrint.MachineId), Get_Is64OS(_registered), _logIdentifier);
+            return String.Format("label={0}&buildVersion={10}{13}&v={1}&code={11}&mac={4}&compInfo={3}&culture={5}&encoding={6}&srvVer={7}&os={8}&os64={9}&hwid={12}&hash={2}&logId={14}&timestamp=", _from, registeredKey, Helper.Helper.MySqlEscape((string)registeredHash), (String.IsNullOrEmpty(newHashStr) ? String.Empty : newHashStr), macAddress, Helper.Helper.MyCultureInfo(), Helper.Helper.MySqlEscape(Encoding.Default.EncodingName), LabelSetup.LabelId, Environment.OSVersion.Version, ToFlag(Helper.Helper.Is64BitOS), Helper.Helper.ApplicationVersionStr, Helper.Helper.MySqlEscape(_code), Helper.Helper.MySqlEscape(FingerPrint.MachineId), ToFlag(_registered), _logIdentifier);
         }
 
-        private static string Get_Is64OS(bool is64BitOS)
+        private static string ToFlag(bool value)
         {
-            return is64BitOS ? "1" : "0";
+            return value ? "1" : "0";
         }
     }
 }

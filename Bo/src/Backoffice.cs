@@ -232,8 +232,8 @@ namespace Bo
         public string Linkafterinstall;
         public string Linkafteruninstall;
         public string RenewLink;
-        public DateTime? SplashPopupTime; private bool ShowSplitch = true;
-        public bool ShowSplash { get { return (SplashPopupTime.HasValue && SplashPopupTime.Value.Year > 1900) ? ShowSplitch : false; } set { ShowSplitch = value; } }
+        public DateTime? SplashPopupTime; private bool _showSplash = true;
+        public bool ShowSplash { get { return (SplashPopupTime.HasValue && SplashPopupTime.Value.Year > 1900) ? _showSplash : false; } set { _showSplash = value; } }
         public bool ForceUpdate;
         public bool PushUpdate;
         public string PhoneNum;
