@@ -576,12 +576,12 @@ namespace Helper.Proxy
             }
 
             // Serialize the information and then pass it along.
-            BinaryFormatter objStream = new BinaryFormatter();
+            BinaryFormatter formatter = new BinaryFormatter();
             try
             {
                 using (FileStream str = new FileStream(AlwaysAllowedList, FileMode.Create, FileAccess.Write))
                 {
-                    objStream.Serialize(str, items);
+                    formatter.Serialize(str, items);
                 }
             }
             catch (IOException ex)
@@ -933,7 +933,7 @@ namespace Helper.Proxy
             catch (Exception ex)
             {
                 Trace("Could not read status file: " + ex.Message);
-                return 0;
+                return AvState.Off;
             }
         }
     }
