@@ -260,12 +260,12 @@ namespace AV.Buttons
             if (!HeaderButton) _altColor = _foreColor;
             // The alternate colour is used while the mouse button is down, or while pressed and
             // not hovered.
-            Color pressedTextColor = _isPressed && !_hover || _isClicked ? _altColor : _foreColor;
+            Color textColor = _isPressed && !_hover || _isClicked ? _altColor : _foreColor;
             // Header buttons use the hover colour whenever the mouse is over them, even over the
             // pressed colour.
-            if (_hover && HeaderButton) pressedTextColor = _hoverColor;
+            if (_hover && HeaderButton) textColor = _hoverColor;
             // A disabled button always uses the disabled colour, whatever its state.
-            using (var textBrush = new SolidBrush(Enabled ? pressedTextColor : _disabledColor))
+            using (var textBrush = new SolidBrush(Enabled ? textColor : _disabledColor))
             using (var sf = new StringFormat())
             {
                 sf.Alignment = Skin.ConvertContentAlignmentToHorizontalStringAlignment(_textAlignment);
