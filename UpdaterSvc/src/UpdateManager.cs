@@ -55,8 +55,7 @@ namespace UpdaterSvc
             _timer = new Timer();
             _timer.Elapsed += OnTimeElapsed;
 
-            var now = DateTime.Now;
-            if (options != null && now.Subtract(options.UpdateDate).TotalMinutes > _updateInterval && _updateInterval > 15)
+            if (options != null && DateTime.Now.Subtract(options.UpdateDate).TotalMinutes > _updateInterval && _updateInterval > 15)
             {
                 _log.Write(string.Format("Interval expired (last update on {0}). New update will run in 15 minutes.", options.UpdateDate), false);
                 _timer.Interval = 900000;
